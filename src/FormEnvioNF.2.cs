@@ -157,7 +157,7 @@ namespace QuavoVex
                 //inicio do laco para gerar o XML
                 for (int h = 1; h < _gridResumo.Rows.Count; h++)
                 {
-                    grid_escolha_nota_fiscal_2 = _gridResumo.GetCellCheck(h, 3).ToString();
+                    grid_escolha_nota_fiscal_2 = _gridResumo.GetCellCheck(h, 4).ToString();
 
                     if (grid_escolha_nota_fiscal_2 == "Checked")
                     {
@@ -235,7 +235,7 @@ namespace QuavoVex
                 {
                     // In this loop imprimesn is always "N", so every checked row is added to both
                     // the print list and the printed list.
-                    grid_escolha_nota_fiscal = _gridResumo.GetCellCheck(h, 3).ToString();
+                    grid_escolha_nota_fiscal = _gridResumo.GetCellCheck(h, 4).ToString();
                     imprimesn = "N";
 
                     if (grid_escolha_nota_fiscal == "Checked")
@@ -561,6 +561,8 @@ namespace QuavoVex
                                 this._chaveNFE + "\t\t" + "N");
 
                             this._gridResumo.SetCellCheck(this._gridResumo.Rows.Count - 1, 4, C1.Win.C1FlexGrid.CheckEnum.Unchecked);
+                            btImprimir.Enabled = true;
+                            btXMLDanfe.Enabled = true;
 
                             //**********************FIM***************************
                             if (marca_checkbox) // VERIFICA SE O PRIMEIRO CHECKBOX DA GRID JÁ FOI SETADO OU NÃO ****** CÓDIGO QUE PRECISA DO CACHEAMENTO DA FUNÇÃO ACIMA ****

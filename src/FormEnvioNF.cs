@@ -1,6 +1,10 @@
 using System;
+using System.Configuration;
+using System.Data.OracleClient;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
+using Belvebex;
 using ClasseBelvebex;
 using CTe_Util;
 
@@ -8,6 +12,205 @@ namespace QuavoVex
 {
     public partial class FormEnvioNF : Form
     {
+        #region .: Variáveis :.
+        ClasseBelvebex.ClasseBelvebex Classe = new ClasseBelvebex.ClasseBelvebex();
+        CTeUtil CTeUtil = new CTeUtil();
+        FormErroNF _formErroNF;
+        int _empresa;
+        int _filial;
+        string _usuarioAmbiente;
+        string _sessaoAmbiente;
+        string _StringConexao;
+        int _tipoAmbiente;
+        int _tipoLayout;
+        string _pastaNFE;
+        string _siglaWS;
+        string _proxy;
+        string _usuario;
+        string _senha;
+        string _licenca_bibl_cte;
+        string emi_CNPJ;
+        string _numeroSerie;
+        string _nomeCertificadoEmpresa = string.Empty;
+        string _chaveNFE;
+        int _notaFinal;
+        bool _flagErroNota;
+        bool GerarPDF;
+        #endregion
+
+        #region .: Construtor :.
+        /// <summary>
+        /// Carrega os parâmetros de CT-e da empresa e filial e o intervalo de Conhecimentos pendentes.
+        /// </summary>
+        public FormEnvioNF(int empresa, int filial, string usuario, string sessao)
+        {
+            InitializeComponent();
+            _empresa = empresa;
+            _filial = filial;
+            _usuarioAmbiente = usuario;
+            _sessaoAmbiente = sessao;
+            Classe.Sessao = sessao;
+            _StringConexao = ConfigurationManager.ConnectionStrings[sessao].ConnectionString;
+
+            OracleConnection conexao = Classe.ConexaoBanco();
+            OracleCommand cmd = new OracleCommand("select tipo_ambiente, tipo_layout, pasta_nfe, sigla_ws, proxy, proxy_usuario, proxy_senha, " +
+                                                  "licenca_bibl_cte, cnpj, serie_cte from sist_empresa " +
+                                                  "where empresa = :p_empresa and filial = :p_filial", conexao);
+            cmd.Parameters.Add("p_empresa", OracleType.Number).Value = _empresa;
+            cmd.Parameters.Add("p_filial", OracleType.Number).Value = _filial;
+            try
+            {
+                conexao.Open();
+                OracleDataReader dr = cmd.ExecuteReader();
+                while (dr.Read())
+                {
+                    _tipoAmbiente = Convert.ToInt32(dr["tipo_ambiente"].ToString());
+                    _tipoLayout = Convert.ToInt32(dr["tipo_layout"].ToString());
+                    _pastaNFE = dr["pasta_nfe"].ToString();
+                    _siglaWS = dr["sigla_ws"].ToString();
+                    _proxy = dr["proxy"].ToString();
+                    _usuario = dr["proxy_usuario"].ToString();
+                    _senha = dr["proxy_senha"].ToString();
+                    _licenca_bibl_cte = dr["licenca_bibl_cte"].ToString();
+                    emi_CNPJ = dr["cnpj"].ToString();
+                    _numeroSerie = dr["serie_cte"].ToString();
+                }
+            }
+            finally
+            {
+                cmd.Dispose();
+                conexao.Close();
+                conexao.Dispose();
+            }
+
+            montaGradeResumo();
+            intervaloNotas();
+        }
+        #endregion
+
+        #region .: Métodos :.
+        /// <summary>
+        /// Coloca nos campos o intervalo dos Conhecimentos da série ainda não autorizados; o maior
+        /// deles é o limite do lote.
+        /// </summary>
+        void intervaloNotas()
+        {
+            OracleConnection conexao = Classe.ConexaoBanco();
+            OracleCommand cmd = new OracleCommand("select min(conhecimento) nf_inicial, max(conhecimento) nf_final from coml_cte " +
+                                                  "where empresa = :p_empresa and filial = :p_filial and serie = :p_serie " +
+                                                  "and situacao = 0 and cte_autorizada <> 'S'", conexao);
+            cmd.Parameters.Add("p_empresa", OracleType.Number).Value = _empresa;
+            cmd.Parameters.Add("p_filial", OracleType.Number).Value = _filial;
+            cmd.Parameters.Add("p_serie", OracleType.VarChar).Value = _numeroSerie;
+            try
+            {
+                conexao.Open();
+                OracleDataReader dr = cmd.ExecuteReader();
+                while (dr.Read())
+                {
+                    txtNFinicial.Text = dr["nf_inicial"].ToString();
+                    txtNFfinal.Text = dr["nf_final"].ToString();
+                }
+            }
+            finally
+            {
+                cmd.Dispose();
+                conexao.Close();
+                conexao.Dispose();
+            }
+            txtSerieLote.Text = _numeroSerie;
+            _notaFinal = txtNFfinal.Text == "" ? 0 : Convert.ToInt32(txtNFfinal.Text);
+        }
+
+        /// <summary>
+        /// Esvazia a grade até a linha de títulos: 4 é a seleção do Conhecimento e 6 e 9 marcam os
+        /// que terão PDF.
+        /// </summary>
+        void montaGradeResumo()
+        {
+            string[] titulos = { "Conhecimento", "Série", "Emissão", "Chave de Acesso", "Selecionar", "Impressa", "PDF", "", "Relatório", "PDF Relatório" };
+            _gridResumo.Rows.Count = 1;
+            _gridResumo.Cols.Count = titulos.Length;
+            for (int i = 0; i < titulos.Length; i++)
+            {
+                _gridResumo.Cols[i].Caption = titulos[i];
+            }
+            _gridResumo.Cols[3].Width = 300;
+            _gridResumo.Cols[6].DataType = typeof(bool);
+            _gridResumo.Cols[9].DataType = typeof(bool);
+        }
+
+        /// <summary>
+        /// Nome do certificado com chave privada do repositório "My" do usuário cujo assunto
+        /// contém o CNPJ; "" quando não há.
+        /// </summary>
+        string nomeCertificado(string nome, string cnpj)
+        {
+            X509Store repositorio = new X509Store("My", StoreLocation.CurrentUser);
+            repositorio.Open(OpenFlags.ReadOnly);
+            try
+            {
+                foreach (X509Certificate2 certificado in repositorio.Certificates)
+                {
+                    if (certificado.HasPrivateKey && certificado.Subject.Contains(cnpj))
+                    {
+                        return certificado.Subject;
+                    }
+                }
+            }
+            finally
+            {
+                repositorio.Close();
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Grava na pasta o XML processado do Conhecimento; false quando ele não tem XML.
+        /// </summary>
+        bool geraXml(string nota, string serie, string pasta)
+        {
+            string xml = "";
+            OracleConnection conexao = Classe.ConexaoBanco();
+            OracleCommand cmd = new OracleCommand("select xml_proccte from coml_cte where empresa = :p_empresa and filial = :p_filial " +
+                                                  "and conhecimento = :p_nota and serie = :p_serie", conexao);
+            cmd.Parameters.Add("p_empresa", OracleType.Number).Value = _empresa;
+            cmd.Parameters.Add("p_filial", OracleType.Number).Value = _filial;
+            cmd.Parameters.Add("p_nota", OracleType.Number).Value = nota;
+            cmd.Parameters.Add("p_serie", OracleType.VarChar).Value = serie;
+            try
+            {
+                conexao.Open();
+                OracleDataReader dr = cmd.ExecuteReader();
+                while (dr.Read())
+                {
+                    xml = dr["xml_proccte"].ToString();
+                }
+            }
+            finally
+            {
+                cmd.Dispose();
+                conexao.Close();
+                conexao.Dispose();
+            }
+            if (xml == "")
+            {
+                return false;
+            }
+            GravaArquivo(pasta, nota + "_" + serie + "-procCTe.xml", xml);
+            return true;
+        }
+
+        void GravaArquivo(string pasta, string arquivo, string conteudo)
+        {
+            if (!System.IO.Directory.Exists(pasta))
+            {
+                System.IO.Directory.CreateDirectory(pasta);
+            }
+            System.IO.File.WriteAllText(System.IO.Path.Combine(pasta, arquivo), conteudo);
+        }
+        #endregion
+
         #region "cte xml 3.00 02/11/2021"        
         /// <summary>
         /// Builds the CT-e XML for one conhecimento of the current _empresa, _filial and
@@ -1127,6 +1330,7 @@ namespace QuavoVex
             // _retornoInterno holds "" when no cur_cte row was read, and that empty value is still
             // written to the file.
             string _retornoInterno = _xml;
+            _chaveNFE = pChave;
 
             System.Data.OracleClient.OracleConnection conUpdateChave;
             conUpdateChave = Classe.ConexaoBanco();
