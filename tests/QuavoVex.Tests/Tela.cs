@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.OracleClient;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Belvebex;
@@ -31,12 +32,15 @@ namespace QuavoVex.Tests
         public readonly FormEnvioNF Form;
         readonly Timer _fechador = new Timer { Interval = 50 };
 
-        public Tela(string ajuste = "")
+        /// <param name="ajuste">SQL do teste, com os valores em :p0, :p1...</param>
+        public Tela(string ajuste = "", params object[] valores)
         {
             Directory.CreateDirectory(Pasta);
             Environment.CurrentDirectory = Pasta;
-            Executa(File.ReadAllText(Raiz + "db/exemplo.sql") + "; update sist_empresa set pasta_nfe = :p0;" +
-                    " update coml_cte set codigo_seguranca = :p1; " + ajuste, Pasta + "xml/", Sorteio.Next(10000000, 99999999));
+            int n = valores.Length;
+            Executa(File.ReadAllText(Raiz + "db/exemplo.sql") + "; update sist_empresa set pasta_nfe = :p" + n + ";" +
+                    " update coml_cte set codigo_seguranca = :p" + (n + 1) + "; " + ajuste,
+                    valores.Concat(new object[] { Pasta + "xml/", Sorteio.Next(10000000, 99999999) }).ToArray());
             _fechador.Tick += Fecha;
             _fechador.Start();
             Form = new FormEnvioNF(1, 1, "7", "belvebex");
@@ -50,7 +54,7 @@ namespace QuavoVex.Tests
             OracleCommand cmd = new OracleCommand(sql, conexao);
             for (int i = 0; i < valores.Length; i++)
             {
-                cmd.Parameters.Add("p" + i, valores[i] is string ? OracleType.VarChar : OracleType.Number).Value = valores[i];
+                cmd.Parameters.Add("p" + i, valores[i] is int ? OracleType.Number : OracleType.VarChar).Value = valores[i] ?? DBNull.Value;
             }
             conexao.Open();
             cmd.ExecuteNonQuery();
