@@ -85,7 +85,7 @@ namespace QuavoVex
             | System.Windows.Forms.AnchorStyles.Right)));
             this._gridResumo.Location = new System.Drawing.Point(12, 45);
             this._gridResumo.Name = "_gridResumo";
-            this._gridResumo.Size = new System.Drawing.Size(760, 300);
+            this._gridResumo.Size = new System.Drawing.Size(976, 300);
             // 
             // btGerarNFeLote
             // 
@@ -135,7 +135,7 @@ namespace QuavoVex
             // FiguraLogoCliente
             // 
             this.FiguraLogoCliente.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
-            this.FiguraLogoCliente.Location = new System.Drawing.Point(672, 5);
+            this.FiguraLogoCliente.Location = new System.Drawing.Point(888, 5);
             this.FiguraLogoCliente.Name = "FiguraLogoCliente";
             this.FiguraLogoCliente.Size = new System.Drawing.Size(100, 35);
             this.FiguraLogoCliente.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
@@ -143,21 +143,21 @@ namespace QuavoVex
             // ImgBarra
             // 
             this.ImgBarra.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.ImgBarra.Location = new System.Drawing.Point(552, 351);
+            this.ImgBarra.Location = new System.Drawing.Point(768, 351);
             this.ImgBarra.Name = "ImgBarra";
             this.ImgBarra.Size = new System.Drawing.Size(220, 36);
             this.ImgBarra.SizeMode = System.Windows.Forms.PictureBoxSizeMode.StretchImage;
             // 
             // codBarraLote
             // 
-            this.codBarraLote.Location = new System.Drawing.Point(552, 351);
+            this.codBarraLote.Location = new System.Drawing.Point(768, 351);
             this.codBarraLote.Name = "codBarraLote";
             this.codBarraLote.Size = new System.Drawing.Size(220, 36);
             this.codBarraLote.Visible = false;
             // 
             // FormEnvioNF
             // 
-            this.ClientSize = new System.Drawing.Size(784, 395);
+            this.ClientSize = new System.Drawing.Size(1000, 395);
             this.Controls.Add(this.lblNFinicial);
             this.Controls.Add(this.txtNFinicial);
             this.Controls.Add(this.lblNFfinal);

@@ -135,7 +135,7 @@ namespace QuavoVex
             {
                 _gridResumo.Cols[i].Caption = titulos[i];
             }
-            _gridResumo.Cols[3].Width = 300;
+            _gridResumo.Cols[3].Width = 256;
             _gridResumo.Cols[6].DataType = typeof(bool);
             _gridResumo.Cols[9].DataType = typeof(bool);
         }
