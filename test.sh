@@ -7,5 +7,5 @@ cd "$(dirname "$0")"
 export PGPASSWORD=belvebex LANG=pt_BR.UTF-8 PATH="$PWD/stubs:$PATH"
 psql -h localhost -U belvebex -d belvebex_teste -q -v ON_ERROR_STOP=1 -f db/schema.sql >/dev/null
 stubs/certificado.sh 11222333000181
-xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \
+xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \
     tests/QuavoVex.Tests/bin/Debug/net48/QuavoVex.Tests.dll -noshadow

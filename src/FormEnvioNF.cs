@@ -1245,7 +1245,7 @@ namespace QuavoVex
                         conCliDup.Dispose();
                         MessageBox.Show("Buscando Duplicatas do CTe: " + ex1.Message);
                         _flagErroNota = true;
-                        _formErroNF.dadosGradeResumo(pConhecimento, _numeroSerie, "Buscando NFe do CTe: ", ex1.Message, "");
+                        _formErroNF.dadosGradeResumo(pConhecimento, _numeroSerie, "Buscando Duplicatas do CTe: ", ex1.Message, "");
                         return "";
                     }
                     finally
