@@ -277,8 +277,15 @@ namespace QuavoVex
 
                 String xmlProcCTe=string.Empty; 
 
+                // Um parâmetro por Conhecimento marcado, como no update de impressa abaixo: "12,15"
+                // vira ":p_nota0, :p_nota1".
+                string[] notas = grid_nota_fiscal.Split(',');
+                string listaNotas = ":p_nota0";
+                for (int i = 1; i < notas.Length; i++)
+                    listaNotas = listaNotas + ", :p_nota" + i;
+
                 adapter.SelectCommand = new OracleCommand("SELECT xml_proccte FROM coml_cte WHERE empresa = :p_empresa AND "+
-                                                           "filial = :p_filial AND conhecimento = :p_nota AND "+
+                                                           "filial = :p_filial AND conhecimento in (" + listaNotas + ") AND "+
                                                            "serie = :p_serie and situacao = 0", conexao);
 
                 try
@@ -286,9 +293,8 @@ namespace QuavoVex
                     // parâmetros de entrada
                     adapter.SelectCommand.Parameters.Add(":p_empresa", OracleType.Number, 3).Value = _empresa;
                     adapter.SelectCommand.Parameters.Add(":p_filial", OracleType.Number, 3).Value = _filial;
-                    // grid_nota_fiscal is a comma-separated list, but it is bound as a single
-                    // number. This query works only when exactly one row is checked.
-                    adapter.SelectCommand.Parameters.Add(":p_nota", OracleType.Number, 10).Value = grid_nota_fiscal;
+                    for (int i = 0; i < notas.Length; i++)
+                        adapter.SelectCommand.Parameters.Add(":p_nota" + i, OracleType.Number, 10).Value = notas[i];
                     adapter.SelectCommand.Parameters.Add(":p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
 
                     conjuntoresulta.Tables.Add("tabela1");
@@ -297,22 +303,26 @@ namespace QuavoVex
                     conjuntoresulta.Tables.Clear();
                     adapter.Fill(conjuntoresulta, "coml_nota");
 
-                    // Only situacao = 0 rows match. A canceled or missing waybill stops the print
-                    // before anything is marked as printed.
+                    // Only situacao = 0 rows match. When none of the checked waybills matches, the
+                    // print stops before anything is marked as printed.
                     if (conjuntoresulta.Tables["coml_nota"].Rows.Count == 0)
                     {
                         MessageBox.Show("O CTe informado não foi encontrado, ou está cancelado.", "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
 
-					xmlProcCTe = conjuntoresulta.Tables["coml_nota"].Rows[0]["xml_proccte"].ToString();
                     string StatusRetorno = "";
 
                     Arquivo = "C:\\Belvebex\\DaCTe.pdf";
 
                     string campoClasHtm = "[CTeId.PDF][PASTA=C:\\Belvebex\\][COM FATURA][RODAPE=Belvebex Sistemas - 2018][VISUALIZAR][ARQUIVO=DaCTe.pdf]";
 
-                    CTeUtil.geraPdfDACTE(xmlProcCTe, Image_Path, "S", "S", campoClasHtm, out StatusRetorno);
+                    // Um DACTE por Conhecimento marcado.
+                    foreach (DataRow linha in conjuntoresulta.Tables["coml_nota"].Rows)
+                    {
+                        xmlProcCTe = linha["xml_proccte"].ToString();
+                        CTeUtil.geraPdfDACTE(xmlProcCTe, Image_Path, "S", "S", campoClasHtm, out StatusRetorno);
+                    }
 
                 }
                 catch
@@ -657,6 +667,9 @@ namespace QuavoVex
                                         {
 
                                             MessageBox.Show("Erro ao gravar retorno Conhecimento!");
+                                            // Sem o protocolo gravado, o XML e o código de barras não
+                                            // são gravados e o Conhecimento não é dado como validado.
+                                            continue;
                                         }
                                         finally
                                         {
@@ -865,9 +878,9 @@ namespace QuavoVex
                                             this._formErroNF.ShowDialog();
                                         }
 
-                                        // This success message is shown even when saving to the
-                                        // database failed just above, because the catches only
-                                        // report the error and carry on.
+                                        // This success message is shown even when saving the XML
+                                        // or the barcode failed just above, because those catches
+                                        // only report the error and carry on.
                                         MessageBox.Show("cte: " + NFe + " validado com sucesso!", "Consulta lotes cte", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 }
                                 else

@@ -277,7 +277,7 @@ namespace QuavoVex
                         _flagErroNota = true;
                         _formErroNF.dadosGradeResumo(pConhecimento, _numeroSerie, "Gerando chave cte DLL: ", pRetornoChave, "");
                         // The return inside the try still runs the finally below, so the command
-                        // is disposed.
+                        // is disposed and the connection closed.
                         return "";
                     }
                     // pCodigoUF_Estado holds the numeric code produced with the key, not the UF
@@ -298,7 +298,7 @@ namespace QuavoVex
             }
 
             finally
-            { cmd.Dispose(); }
+            { cmd.Dispose(); conn.Close(); conn.Dispose(); }
 
             double _op = 0;
             conn = Classe.ConexaoBanco();
@@ -1325,6 +1325,8 @@ namespace QuavoVex
             finally
             {
                 cmd.Dispose();
+                conn.Close();
+                conn.Dispose();
             }
 
             // _retornoInterno holds "" when no cur_cte row was read, and that empty value is still

@@ -27,7 +27,9 @@ namespace QuavoVex.Tests
         {
             using (Tela tela = new Tela())
             {
+                string conexoes = "select count(*) from pg_stat_activity where datname = current_database()";
                 tela.Clica("btGerarNFeLote");
+                string conexoesDoLote = Tela.Valor(conexoes);
 
                 Assert.Contains("cte: 1 validado com sucesso!", tela.Mensagens);
                 Assert.Contains("cte: 2 validado com sucesso!", tela.Mensagens);
@@ -38,6 +40,12 @@ namespace QuavoVex.Tests
                 Assert.Equal(3, tela.Grade.Rows.Count);
                 Assert.Equal(Tela.Valor("select chave_cte from coml_cte where conhecimento = 1"), tela.Grade.GetData(1, 3));
                 Assert.NotNull(tela.Campo<PictureBox>("ImgBarra").Image);
+
+                // Um segundo lote igual não deixa conexões abertas a mais.
+                Tela.Executa("update coml_cte set cte_autorizada = 'N', codigo_seguranca = codigo_seguranca + 1");
+                tela.Clica("btNovoLote");
+                tela.Clica("btGerarNFeLote");
+                Assert.Equal(conexoesDoLote, Tela.Valor(conexoes));
             }
         }
 
@@ -78,12 +86,13 @@ namespace QuavoVex.Tests
             {
                 string dacte = Path.Combine("C:\\Belvebex\\", "DaCTe.pdf");
                 File.Delete(dacte);
-                tela.GeraLote("1");
+                tela.GeraLote("2");
                 tela.Grade.SetCellCheck(1, 4, CheckEnum.Checked);
+                tela.Grade.SetCellCheck(2, 4, CheckEnum.Checked);
                 tela.Clica("btImprimir");
 
                 Assert.StartsWith("%PDF", File.ReadAllText(dacte));
-                Assert.Equal("S", Tela.Valor("select impressa from coml_cte where conhecimento = 1"));
+                Assert.Equal("2", Tela.Valor("select count(*) from coml_cte where impressa = 'S'"));
             }
         }
 
