@@ -32,14 +32,6 @@ namespace ClasseBelvebex
         }
 
         /// <summary>
-        /// Os chamadores substituem o retorno pelo ExecuteReader do próprio comando.
-        /// </summary>
-        public OracleDataReader DBReader()
-        {
-            return null;
-        }
-
-        /// <summary>
         /// Primeira coluna da primeira linha da consulta, em texto; "" quando não há linha.
         /// </summary>
         public string DBRetornaValor(string sql)

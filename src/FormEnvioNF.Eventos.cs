@@ -542,7 +542,6 @@ namespace QuavoVex
                     conexao.Open();
 
                     // execução da PKGNFE.NFE_NOTAS_INTERVALO_CTE
-                    reader = Classe.DBReader();
                     reader = p.ExecuteReader();
                     while (reader.Read())
                     {
@@ -772,8 +771,7 @@ namespace QuavoVex
                                             {
                                                 conexaoSQL.Open();
 
-                                                OracleDataReader readerChave = Classe.DBReader();
-                                                readerChave = dados.ExecuteReader();
+                                                OracleDataReader readerChave = dados.ExecuteReader();
                                                 while (readerChave.Read())
                                                 {
                                                     chaveNF = readerChave["chave_cte"].ToString();

@@ -250,7 +250,6 @@ namespace QuavoVex
             {
                 conn.Open();
                 System.Data.OracleClient.OracleDataReader dr;
-                dr = Classe.DBReader();
                 // pChave, pCodigoUF_Estado and pDigitoVerificador take their values from the last
                 // row read. If cur_cte_chave returns no rows they keep "" and 0, and those are the
                 // values used later in the identificador, the QR data and the key update.
@@ -314,7 +313,6 @@ namespace QuavoVex
             {
                 conn.Open();
                 System.Data.OracleClient.OracleDataReader dr;
-                dr = Classe.DBReader();
                 dr = cmd.ExecuteReader(); 
                 // Each row of cur_cte rebuilds the whole XML and overwrites _xml, so only the last
                 // row counts. If the cursor returns no rows, _xml stays "" and execution still
@@ -424,7 +422,6 @@ namespace QuavoVex
                         {
                             conCliente.Open();
                             System.Data.OracleClient.OracleDataReader drCliente;
-                            drCliente = Classe.DBReader();
                             drCliente = cmdCliente.ExecuteReader();
 
                             while (drCliente.Read())
@@ -622,7 +619,6 @@ namespace QuavoVex
                         {
                             conCliRemetente.Open();
                             System.Data.OracleClient.OracleDataReader drCliRemetente;
-                            drCliRemetente = Classe.DBReader();
                             drCliRemetente = cmdCliRemetente.ExecuteReader();
                             while (drCliRemetente.Read())
                             {
@@ -710,7 +706,6 @@ namespace QuavoVex
                         {
                             conCliExpedidor.Open();
                             System.Data.OracleClient.OracleDataReader drCliExpedidor;
-                            drCliExpedidor = Classe.DBReader();
                             drCliExpedidor = cmdCliExpedidor.ExecuteReader();
                             while (drCliExpedidor.Read())
                             {
@@ -794,7 +789,6 @@ namespace QuavoVex
                         {
                             conCliRecebedor.Open();
                             System.Data.OracleClient.OracleDataReader drCliRecebedor;
-                            drCliRecebedor = Classe.DBReader();
                             drCliRecebedor = cmdCliRecebedor.ExecuteReader();
                             while (drCliRecebedor.Read())
                             {
@@ -876,7 +870,6 @@ namespace QuavoVex
                         {
                             conCliDestinatario.Open();
                             System.Data.OracleClient.OracleDataReader drCliDestinatario;
-                            drCliDestinatario = Classe.DBReader();
                             drCliDestinatario = cmdCliDestinatario.ExecuteReader();
                             while (drCliDestinatario.Read())
                             {
@@ -1114,7 +1107,6 @@ namespace QuavoVex
                     {
                         conCliNF.Open();
                         System.Data.OracleClient.OracleDataReader drCliNF;
-                        drCliNF = Classe.DBReader();
                         drCliNF = cmdCliCF.ExecuteReader();
                         while (drCliNF.Read())
                         {
@@ -1215,7 +1207,6 @@ namespace QuavoVex
                     {
                         conCliDup.Open();
                         System.Data.OracleClient.OracleDataReader drCliDup;
-                        drCliDup = Classe.DBReader();
                         drCliDup = cmdCliDup.ExecuteReader();
 
                         while (drCliDup.Read())
