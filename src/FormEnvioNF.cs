@@ -233,8 +233,6 @@ namespace QuavoVex
             Classe.Sessao = _sessaoAmbiente;
             System.Data.OracleClient.OracleConnection conn = Classe.ConexaoBanco();
 
-            Classe.ConexaoBanco();
-            conn = Classe.ConexaoBanco();
             // The parameter names and the output cursor name must match the declaration of the
             // stored procedure. OracleClient binds them by name, and the cursor is read through
             // ExecuteReader.
@@ -387,10 +385,8 @@ namespace QuavoVex
                     string pDESTINATARIO = dr["DESTINATARIO"].ToString();
 
                     _op = 3;
-                    string pCNPJ_Tomador = "";
 
                     System.Data.OracleClient.OracleConnection conCliente = Classe.ConexaoBanco();
-                    conCliente = Classe.ConexaoBanco();
                     System.Data.OracleClient.OracleCommand cmdCliente = Classe.ConexaoComando("pkgNFE.CTE_CLIENTE");
                     cmdCliente.Connection = conCliente;
 
@@ -565,21 +561,14 @@ namespace QuavoVex
                     _op = 10;
                     string pEmitente = "";
                     
-                    ClasseBelvebex.ClasseBelvebex cd = this.Classe;
                     // The query text is built by concatenating _empresa and _filial. It must
                     // return a single value for DBRetornaValor.
-                    Object[] paramObjs = new Object[] { " select to_char(regime_apuracao) " +
-                    " from sist_empresa " +
-                    " where empresa = " + _empresa + " and filial = " + _filial
-
-
-                          };
-
-
                     // DBRetornaValor returns the regime as text. An empty result or "1" gives CRT
                     // "1". Any other non-empty value gives CRT "3", so CRT "2" is never produced
                     // here.
-                    string pRegimeTributação = cd.DBRetornaValor(String.Concat(paramObjs));
+                    string pRegimeTributação = Classe.DBRetornaValor(" select to_char(regime_apuracao) " +
+                    " from sist_empresa " +
+                    " where empresa = " + _empresa + " and filial = " + _filial);
                     //código de Regime Tributário (CRT):
                     //1 – Simples Nacional;
                     //2 – Simples Nacional, excesso de sublimite de receita bruta;
@@ -1320,9 +1309,6 @@ namespace QuavoVex
                 conn.Dispose();
             }
 
-            // _retornoInterno holds "" when no cur_cte row was read, and that empty value is still
-            // written to the file.
-            string _retornoInterno = _xml;
             _chaveNFE = pChave;
 
             System.Data.OracleClient.OracleConnection conUpdateChave;
@@ -1363,10 +1349,11 @@ namespace QuavoVex
             if (!flagExecut)
             { MessageBox.Show("Não foi possível realizar a gravação da chave do Conhecimento " + pConhecimento, "cte Belvebex", MessageBoxButtons.OK, MessageBoxIcon.Error); }
 
-            // The folder and file name are fixed, so every call targets the same cte.xml.
-            GravaArquivo("c:\\belvebex\\", "cte.xml", _retornoInterno);
+            // The folder and file name are fixed, so every call targets the same cte.xml. _xml holds
+            // "" when no cur_cte row was read, and that empty value is still written to the file.
+            GravaArquivo("c:\\belvebex\\", "cte.xml", _xml);
 
-            return _retornoInterno;
+            return _xml;
         }
         #endregion
     }
