@@ -221,7 +221,7 @@ namespace QuavoVex
         /// </summary>
         string enviaLote(int pConhecimento)
         {
-            int pCodigoUF_Estado = 0;
+            int pCodigoNumericoCT = 0;
             int pDigitoVerificador = 0;
             int pRetornoQrCode = 0;
             string _xml = "";
@@ -248,7 +248,7 @@ namespace QuavoVex
             {
                 conn.Open();
                 System.Data.OracleClient.OracleDataReader dr;
-                // pChave, pCodigoUF_Estado and pDigitoVerificador take their values from the last
+                // pChave, pCodigoNumericoCT and pDigitoVerificador take their values from the last
                 // row read. If cur_cte_chave returns no rows they keep "" and 0, and those are the
                 // values used later in the identificador, the QR data and the key update.
                 dr = cmd.ExecuteReader(); while (dr.Read())
@@ -277,10 +277,10 @@ namespace QuavoVex
                         // is disposed and the connection closed.
                         return "";
                     }
-                    // pCodigoUF_Estado holds the numeric code produced with the key, not the UF
-                    // code. Convert.ToInt32 throws on a non-numeric value, and the catch below
-                    // reports that as a key error.
-                    pCodigoUF_Estado = Convert.ToInt32(pCodigoNumerico);
+                    // pCodigoNumericoCT holds the numeric code (cCT) produced with the key.
+                    // Convert.ToInt32 throws on a non-numeric value, and the catch below reports
+                    // that as a key error.
+                    pCodigoNumericoCT = Convert.ToInt32(pCodigoNumerico);
                     pDigitoVerificador = Convert.ToInt32(pDV);
                 }
             }
@@ -374,7 +374,7 @@ namespace QuavoVex
                     dr["EMAIL_OPC"].ToString();
                     DateTime pEntregaDT = DateTime.MinValue;
                     string pEntregaStr = "";
-                    int idremetente = Convert.ToInt32(dr["toma"].ToString());
+                    int pToma = Convert.ToInt32(dr["toma"].ToString());
 
                     string obscontribuinte = dr["OBS_CONTRIBUINTE"].ToString();
                     string obsfisco = dr["OBS_FISCAL"].ToString();
@@ -400,10 +400,10 @@ namespace QuavoVex
                     _op = 5;
                     string pToma04Opc = "";
 
-                    // t100 is passed to identificador300. It starts at 1 and becomes 9 when the
-                    // tomador has no IE, or 2 when the IE is the literal "ISENTO". The two checks
-                    // cannot both match, so their order does not matter.
-                    int t100 = 1;
+                    // indIEToma is passed to identificador300. It starts at 1 and becomes 9 when
+                    // the tomador has no IE, or 2 when the IE is the literal "ISENTO". The two
+                    // checks cannot both match, so their order does not matter.
+                    int indIEToma = 1;
                     if (p_cliente.Length > 0)
                     {
                         cmdCliente.CommandType = System.Data.CommandType.StoredProcedure;
@@ -465,14 +465,14 @@ namespace QuavoVex
                                 p_email = drCliente["email_Opc"].ToString();
 
                                 if (p_IE.Length == 0)
-                                { t100 = 9; }
+                                { indIEToma = 9; }
 
                                 if (p_IE == "ISENTO")
-                                { t100 = 2; }
+                                { indIEToma = 2; }
 
                                 // If CTE_CLIENTE returns more than one row, only the last row's
                                 // tomador block is kept.
-                                pToma04Opc = CTeUtil.tomador300(idremetente, p_CNPJ_Tomador, p_CPF, p_IE,
+                                pToma04Opc = CTeUtil.tomador300(pToma, p_CNPJ_Tomador, p_CPF, p_IE,
                                                         p_xNome, p_xFant, p_fone, p_xLgr, p_Numero, p_xCpl, p_xBairro, p_cMun,
                                                         p_xMun, p_CEP, p_UF, p_cPais, p_xPais, p_email);
 
@@ -544,7 +544,7 @@ namespace QuavoVex
                     // The literal "3" and the empty strings are fixed arguments of
                     // identificador300. pToma04Opc is either the tomador block built above or "0"
                     // when there is no tomador id.
-                    string pIdentificador = CTeUtil.identificador300(pUF, pCodigoUF_Estado, pcFOP,
+                    string pIdentificador = CTeUtil.identificador300(pUF, pCodigoNumericoCT, pcFOP,
                                                              pNatOP, pModelo, pSerie,
                                                              pNumero, pdhEmi1,
                                                              pTipoImpressao, pTipoEmissao,
@@ -556,7 +556,7 @@ namespace QuavoVex
                                                              pXMunIni, pUFIni,
                                                              pCMunFim, pXMunFim,
                                                              pUFFim1, pRetira,
-                                                             pxDetRetira, t100, pToma04Opc, "", pEntregaStr);
+                                                             pxDetRetira, indIEToma, pToma04Opc, "", pEntregaStr);
 
                     _op = 10;
                     string pEmitente = "";
@@ -612,9 +612,9 @@ namespace QuavoVex
                             while (drCliRemetente.Read())
                             {
 
-                                string p_CNPJ_Tomador = drCliRemetente["CNPJ"].ToString();
+                                string p_CNPJ = drCliRemetente["CNPJ"].ToString();
                                 string p_CPF = drCliRemetente["CPF"].ToString();
-                                if (p_CPF.Length > 11) {  p_CPF = ""; } else { p_CNPJ_Tomador = "";}
+                                if (p_CPF.Length > 11) {  p_CPF = ""; } else { p_CNPJ = "";}
                                 string p_IE = "";
                                 string p_xNome = "";
                                 string p_xFant = "";
@@ -650,7 +650,7 @@ namespace QuavoVex
                                     p_xNome = "CT-E EMITIDO EM AMBIENTE DE HOMOLOGACAO - SEM VALOR FISCAL";
                                 }
 
-                                pRemetente = CTeUtil.remetente300(p_CNPJ_Tomador, p_CPF, p_IE,
+                                pRemetente = CTeUtil.remetente300(p_CNPJ, p_CPF, p_IE,
                                                                    p_xNome, p_xFant, p_fone, p_xLgr, p_Numero, p_xCpl, p_xBairro, p_cMun,
                                                                    p_xMun, p_CEP, p_UF, p_cPais, p_xPais, p_email);
                             }
@@ -699,9 +699,9 @@ namespace QuavoVex
                             while (drCliExpedidor.Read())
                             {
 
-                                string p_CNPJ_Tomador = drCliExpedidor["CNPJ"].ToString();
+                                string p_CNPJ = drCliExpedidor["CNPJ"].ToString();
                                 string p_CPF = drCliExpedidor["CPF"].ToString();
-                                if (p_CPF.Length > 11) {  p_CPF = "";} else {p_CNPJ_Tomador = ""; }
+                                if (p_CPF.Length > 11) {  p_CPF = "";} else {p_CNPJ = ""; }
                                 string p_IE = "";
                                 string p_xNome = "";
                                 string p_fone = "";
@@ -734,7 +734,7 @@ namespace QuavoVex
 
                                 // The expedidor and recebedor builders take no trade name.
                                 // xFant_Opc is read but not passed to them.
-                                pExpedidor = CTeUtil.expedidor300(p_CNPJ_Tomador, p_CPF, p_IE,
+                                pExpedidor = CTeUtil.expedidor300(p_CNPJ, p_CPF, p_IE,
                                                                          p_xNome, p_fone, p_xLgr, p_Numero, p_xCpl, p_xBairro, p_cMun,
                                                                          p_xMun, p_CEP, p_UF, p_cPais, p_xPais, p_email);
 
@@ -782,9 +782,9 @@ namespace QuavoVex
                             while (drCliRecebedor.Read())
                             {
 
-                                string p_CNPJ_Tomador = drCliRecebedor["CNPJ"].ToString();
+                                string p_CNPJ = drCliRecebedor["CNPJ"].ToString();
                                 string p_CPF = drCliRecebedor["CPF"].ToString();
-                                if (p_CPF.Length > 11) {  p_CPF = ""; } else { p_CNPJ_Tomador = "";}
+                                if (p_CPF.Length > 11) {  p_CPF = ""; } else { p_CNPJ = "";}
                                 string p_IE = "";
                                 string p_xNome = "";
                                 string p_fone = "";
@@ -815,7 +815,7 @@ namespace QuavoVex
                                 p_xPais = drCliRecebedor["xPais_Opc"].ToString();
                                 p_email = drCliRecebedor["email_Opc"].ToString();
 
-                                pRecebedor = CTeUtil.recebedor300(p_CNPJ_Tomador, p_CPF, p_IE,
+                                pRecebedor = CTeUtil.recebedor300(p_CNPJ, p_CPF, p_IE,
                                                                    p_xNome, p_fone, p_xLgr, p_Numero, p_xCpl, p_xBairro, p_cMun,
                                                                    p_xMun, p_CEP, p_UF, p_cPais, p_xPais, p_email);
 
@@ -863,9 +863,9 @@ namespace QuavoVex
                             while (drCliDestinatario.Read())
                             {
 
-                                string p_CNPJ_Tomador = drCliDestinatario["CNPJ"].ToString();
+                                string p_CNPJ = drCliDestinatario["CNPJ"].ToString();
                                 string p_CPF = drCliDestinatario["CPF"].ToString();
-                                if (p_CPF.Length > 11) {  p_CPF = ""; } else { p_CNPJ_Tomador = ""; }
+                                if (p_CPF.Length > 11) {  p_CPF = ""; } else { p_CNPJ = ""; }
                                 string p_IE = "";
                                 string p_xNome = "";
                                 // p_ISUF is always passed empty to destinatario300.
@@ -903,7 +903,7 @@ namespace QuavoVex
                                     p_xNome = "CT-E EMITIDO EM AMBIENTE DE HOMOLOGACAO - SEM VALOR FISCAL";
                                 }
 
-                                pDestinatario = CTeUtil.destinatario300(p_CNPJ_Tomador, p_CPF, p_IE,
+                                pDestinatario = CTeUtil.destinatario300(p_CNPJ, p_CPF, p_IE,
                                                                 p_xNome, p_fone, p_ISUF, p_xLgr, p_Numero, p_xCpl, p_xBairro, p_cMun,
                                                                 p_xMun, p_CEP, p_UF, p_cPais, p_xPais, p_email);
 
@@ -978,8 +978,8 @@ namespace QuavoVex
                     double pReducaoBaseCalculoICMSST = 0;
                     double pValorICMSST = 0;
                     _op = 17;
-                    string pSN = "";
-                    pSN = dr["CST"].ToString();
+                    string pCST = "";
+                    pCST = dr["CST"].ToString();
                     pBaseCalculoICMS = Convert.ToDouble(dr["BASE_ICMS"].ToString());
                     pAliquotaICMS = Convert.ToDouble(dr["PERC_ICMS"].ToString());
                     pValorICMS = Convert.ToDouble(dr["VALOR_ICMS"].ToString());
@@ -1001,8 +1001,8 @@ namespace QuavoVex
                     double p_percInterestadual = 0;
                     double p_percInterestadualPart = 0;
                     double p_valorFCPUfFim = 0;
-                    double p_vbcufinidest = 0;
-                    double p_vicmsufinidest = 0;
+                    double p_valorICMSUfFim = 0;
+                    double p_valorICMSUfIni = 0;
 
                     _op = 19;
                     p_baseCalc_ufFim = Convert.ToDouble(dr["BASE_ICMS_UF_DEST"].ToString());
@@ -1011,16 +1011,16 @@ namespace QuavoVex
                     p_percInterestadual = Convert.ToDouble(dr["PERC_ICMS_INTER"].ToString());
                     p_percInterestadualPart = Convert.ToDouble(dr["PERC_ICMS_INTER_PART"].ToString());
                     p_valorFCPUfFim = Convert.ToDouble(dr["VALOR_FCP_UF_DEST"].ToString());
-                    p_vbcufinidest = Convert.ToDouble(dr["VALOR_ICMS_UF_DEST"].ToString());
-                    p_vicmsufinidest = Convert.ToDouble(dr["VALOR_ICMS_UF_REMET"].ToString());
+                    p_valorICMSUfFim = Convert.ToDouble(dr["VALOR_ICMS_UF_DEST"].ToString());
+                    p_valorICMSUfIni = Convert.ToDouble(dr["VALOR_ICMS_UF_REMET"].ToString());
                     _op = 20;
-                    // The destination-state ICMS group is built only when VALOR_ICMS_UF_DEST is
-                    // greater than zero, even though that column is held in p_vbcufinidest.
-                    if (p_vbcufinidest > 0)
+                    // The destination-state ICMS group is built only when VALOR_ICMS_UF_DEST
+                    // (p_valorICMSUfFim) is greater than zero.
+                    if (p_valorICMSUfFim > 0)
                     {
                         pImpostoOutrosEstados = CTeUtil.ICMSUFFim(p_baseCalc_ufFim, p_percFCPUfFim, p_percICMSUfFim,
                                                           p_percInterestadual, p_percInterestadualPart,
-                                                          p_valorFCPUfFim, p_vbcufinidest, p_vicmsufinidest);
+                                                          p_valorFCPUfFim, p_valorICMSUfFim, p_valorICMSUfIni);
                     }
                     // When the trip starts and ends in the same UF, the destination-state group is
                     // always dropped, whatever its values.
@@ -1030,25 +1030,25 @@ namespace QuavoVex
                     // At most one of the CST branches fills its string and the others stay "", so
                     // the concatenation below yields a single ICMS group. A CST outside 00, 20,
                     // 40, 41, 51, 60, 90 and 99 produces an empty tax block.
-                    if (pSN == "00")
-                    { pImposto00 = CTeUtil.ImpICMS00_NT2015003(pSN, pBaseCalculoICMS, pAliquotaICMS, pValorICMS, pValorTributos, "", pImpostoOutrosEstados); }
-                    if (pSN == "20")
-                    { pImposto20 = CTeUtil.ImpICMS20_NT2015003(pSN, pReducaoBaseCalculoICMS, pBaseCalculoICMS, pAliquotaICMS, pValorICMS, pValorTributos, "", pImpostoOutrosEstados); }
+                    if (pCST == "00")
+                    { pImposto00 = CTeUtil.ImpICMS00_NT2015003(pCST, pBaseCalculoICMS, pAliquotaICMS, pValorICMS, pValorTributos, "", pImpostoOutrosEstados); }
+                    if (pCST == "20")
+                    { pImposto20 = CTeUtil.ImpICMS20_NT2015003(pCST, pReducaoBaseCalculoICMS, pBaseCalculoICMS, pAliquotaICMS, pValorICMS, pValorTributos, "", pImpostoOutrosEstados); }
                     // CST 40, 41 and 51 share one builder, which receives only the CST, the total
                     // taxes and the destination-state group.
-                    if (pSN == "40" || pSN == "41" || pSN == "51")
-                    { pImposto45 = CTeUtil.ImpICMS45_NT2015003(pSN, pValorTributos, "", pImpostoOutrosEstados); }
-                    if (pSN == "60")
+                    if (pCST == "40" || pCST == "41" || pCST == "51")
+                    { pImposto45 = CTeUtil.ImpICMS45_NT2015003(pCST, pValorTributos, "", pImpostoOutrosEstados); }
+                    if (pCST == "60")
                     {
-                        pImposto60 = CTeUtil.ImpICMS60_NT2015003(pSN, pBaseCalculoICMSST, pAliquotaICMSST, pValorICMSST,
+                        pImposto60 = CTeUtil.ImpICMS60_NT2015003(pCST, pBaseCalculoICMSST, pAliquotaICMSST, pValorICMSST,
                                                          pCreditoPresumidoICMS, pValorTributos, "", pImpostoOutrosEstados);
                     }
-                    if (pSN == "90")
+                    if (pCST == "90")
                     {
-                        pImposto90 = CTeUtil.ImpICMS90_NT2015003(pSN, pReducaoBaseCalculoICMSST, pBaseCalculoICMS, pAliquotaICMS, pValorICMS,
+                        pImposto90 = CTeUtil.ImpICMS90_NT2015003(pCST, pReducaoBaseCalculoICMSST, pBaseCalculoICMS, pAliquotaICMS, pValorICMS,
                                                          pCreditoPresumidoICMS, pValorTributos, "", pImpostoOutrosEstados);
                     }
-                    if (pSN == "99")
+                    if (pCST == "99")
                     { pImportoSN = CTeUtil.ImpICMSSN300(pValorTributos, "", pImpostoOutrosEstados); }
 
                     _op = 22;
