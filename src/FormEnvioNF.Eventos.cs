@@ -4,7 +4,6 @@ using System.Data.OracleClient;
 using System.Drawing;
 using System.Windows.Forms;
 using Belvebex;
-using QuavoVex;
 using System.Text;
 namespace QuavoVex
 {
@@ -50,8 +49,6 @@ namespace QuavoVex
                 String grid_escolha_nota_fiscal = string.Empty;
                 String grid_escolha_nota_fiscal_2 = string.Empty;
                 String grid_nota_fiscal = string.Empty;
-                String mascFormat = string.Empty;
-                String camposFormat = string.Empty;
 
                 // Row 0 is the grid header, so data rows start at 1. Column 9 being checked also
                 // counts as checked in column 6, so such a row gets a PDF from the report runner.
@@ -129,19 +126,19 @@ namespace QuavoVex
         private void btXMLDanfe_Click(object sender, EventArgs e)
         {
             // A backslash is added so that geraXml gets a folder path that ends with a separator.
-            string notas = _pastaNFE + @"\";
+            string pasta = _pastaNFE + @"\";
 
             string notafalha = string.Empty;
             bool geradoAlgum = false;
             bool notaMarcada = false;
             string grid_escolha_nota_fiscal_2 = string.Empty;
 
-            if (!System.IO.Directory.Exists(notas))
+            if (!System.IO.Directory.Exists(pasta))
             {
                 // pasta não existe - cria
                 try
                 {
-                    System.IO.Directory.CreateDirectory(notas);
+                    System.IO.Directory.CreateDirectory(pasta);
                 }
                 catch
                 {
@@ -167,7 +164,7 @@ namespace QuavoVex
 
                         String mySerie = txtSerieLote.Text;
 
-                        if (!geraXml(grid_nota_fiscal, mySerie, notas))
+                        if (!geraXml(grid_nota_fiscal, mySerie, pasta))
                         {
                             // Failed numbers are collected as "n, ". The message below removes the
                             // last two characters to drop the final separator.
@@ -221,11 +218,9 @@ namespace QuavoVex
                 Cursor.Current = Cursors.WaitCursor;
 
                 string grid_escolha_nota_fiscal = string.Empty;
-                string grid_escolha_nota_fiscal_atualiza = string.Empty;
                 string grid_nota_fiscal = string.Empty;
                 string grid_nota_fiscal_impressa = string.Empty;
                 string Image_Path = string.Empty;
-                String camposFormat = string.Empty;
 
                 string imprimesn;
 
@@ -491,8 +486,6 @@ namespace QuavoVex
                 bool marca_checkbox = false;
 
                 int statusLote = 0;
-				
-				int temp = 0;
 
                 this._formErroNF = new FormErroNF(this);
 
@@ -589,17 +582,16 @@ namespace QuavoVex
                                     return;
                                 }
 
-								temp = 0;
+								statusLote = 0;
 								// Sends one waybill synchronously and blocks until the tax
-								// authority replies. The status code comes back through temp and
-								// is copied to statusLote; the protocol number and authorization
+								// authority replies. The status code comes back through statusLote;
+								// the protocol number and authorization
 								// date come back through the other ref arguments. These values
 								// feed the UPDATE below, so they must be read after this call and
 								// before the next row is processed.
-								mensagemRet = this.CTeUtil.EnviaCTeSinc(this._siglaWS, "4.00", this._nomeCertificadoEmpresa, xmlCliente, ref mensagemRetorno, ref versaoSchema, ref temp, ref dataProtocolo, ref versaoApp, ref protocoloLiberacao, ref dataAutorizacao,_proxy,_usuario,_senha,_licenca_bibl_cte); // MÉTODO QUE EFETUA O ENVIO DO LOTE PARA A SEFAZ
+								mensagemRet = this.CTeUtil.EnviaCTeSinc(this._siglaWS, "4.00", this._nomeCertificadoEmpresa, xmlCliente, ref mensagemRetorno, ref versaoSchema, ref statusLote, ref dataProtocolo, ref versaoApp, ref protocoloLiberacao, ref dataAutorizacao,_proxy,_usuario,_senha,_licenca_bibl_cte); // MÉTODO QUE EFETUA O ENVIO DO LOTE PARA A SEFAZ
 
 								string mensagemProcesso = protocoloLiberacao + " " + dataAutorizacao;
-								statusLote = temp;
 								//AQUI DECODIFICA A RESPOSTA
 								byte[] bytes = Encoding.Default.GetBytes(mensagemRet);
 								mensagemRet = Encoding.UTF8.GetString(bytes);
@@ -820,7 +812,7 @@ namespace QuavoVex
                                                 // image is then saved as JPEG bytes into the BLOB,
                                                 // and the same image is shown on the form.
                                                 codBarraLote.Text = chaveNF;
-                                                ImgBarra.Image = (Image)codBarraLote.GetImage(System.Drawing.Imaging.ImageFormat.Jpeg);
+                                                ImgBarra.Image = codBarraLote.GetImage(System.Drawing.Imaging.ImageFormat.Jpeg);
                                                 ImgBarra.Image.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
                                                 byte[] binaryimage = ms.ToArray();
                                                 //Get the oralce LOB
