@@ -292,10 +292,6 @@ namespace QuavoVex
                         adapter.SelectCommand.Parameters.Add(":p_nota" + i, OracleType.Number, 10).Value = notas[i];
                     adapter.SelectCommand.Parameters.Add(":p_serie", OracleType.VarChar, 2).Value = _numeroSerie;
 
-                    conjuntoresulta.Tables.Add("tabela1");
-                    // The placeholder table is removed again right away, so Fill creates
-                    // "coml_nota" itself.
-                    conjuntoresulta.Tables.Clear();
                     adapter.Fill(conjuntoresulta, "coml_nota");
 
                     // Only situacao = 0 rows match. When none of the checked waybills matches, the
@@ -672,7 +668,7 @@ namespace QuavoVex
                                         {
                                             Classe.Sessao = _sessaoAmbiente;
                                             OracleConnection connection = Classe.ConexaoBanco();
-                                            OracleCommand cmd = new OracleCommand();
+                                            OracleCommand cmd;
                                             OracleLob lob = null;
 
                                             connection.Open();
