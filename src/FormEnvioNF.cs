@@ -329,7 +329,7 @@ namespace QuavoVex
                     int pSerie = Convert.ToInt32(dr["SERIE"].ToString());
                     int pNumero = Convert.ToInt32(dr["NCT"].ToString());
                     Convert.ToDateTime(dr["DHEMI"].ToString());
-                    string pdhEmi1 = dr["DHEMI_300"].ToString();
+                    string pdhEmi = dr["DHEMI_300"].ToString();
                     int pTipoImpressao = Convert.ToInt32(dr["TPIMP"].ToString());
                     int pTipoEmissao = Convert.ToInt32(dr["TPEMIS"].ToString());
                     int pAmbiente = _tipoAmbiente;
@@ -346,7 +346,7 @@ namespace QuavoVex
                     string pUFIni = dr["UFINI"].ToString();
                     string pCMunFim = dr["CMUNFIM"].ToString();
                     string pXMunFim = dr["XMUNFIM"].ToString();
-                    string pUFFim1 = dr["UFFIM"].ToString();
+                    string pUFFim = dr["UFFIM"].ToString();
                     int pRetira = Convert.ToInt32(dr["RETIRA"].ToString());
                     string pxDetRetira = dr["XDETRETIRA"].ToString();
                     _op = 2;
@@ -369,7 +369,7 @@ namespace QuavoVex
                     string pCMun = dr["CMUN"].ToString();
                     string pXMun = dr["XMUN"].ToString();
                     string pCEP_Opc = dr["CEP_OPC"].ToString();
-                    string pUF1 = dr["UF"].ToString();
+                    string pUFEmit = dr["UF"].ToString();
                     string pFone_Opc = dr["FONE_OPC"].ToString();
                     dr["EMAIL_OPC"].ToString();
                     DateTime pEntregaDT = DateTime.MinValue;
@@ -546,7 +546,7 @@ namespace QuavoVex
                     // when there is no tomador id.
                     string pIdentificador = CTeUtil.identificador300(pUF, pCodigoNumericoCT, pcFOP,
                                                              pNatOP, pModelo, pSerie,
-                                                             pNumero, pdhEmi1,
+                                                             pNumero, pdhEmi,
                                                              pTipoImpressao, pTipoEmissao,
                                                              pDigitoVerificador, pAmbiente, pTipoCTe,
                                                              pProcessoEmissao, "3", "",
@@ -555,7 +555,7 @@ namespace QuavoVex
                                                              pTipoServico, pCMunIni,
                                                              pXMunIni, pUFIni,
                                                              pCMunFim, pXMunFim,
-                                                             pUFFim1, pRetira,
+                                                             pUFFim, pRetira,
                                                              pxDetRetira, indIEToma, pToma04Opc, "", pEntregaStr);
 
                     _op = 10;
@@ -580,7 +580,7 @@ namespace QuavoVex
 
                     pEmitente = CTeUtil.emitenteCRT(pCNPJ, pInscEstadual, "", pxNome,
                                             pxFant_Opc, pxLgr, pNRO, pXCpl_Opc, pXBairro,
-                                            pCMun, pXMun, pCEP_Opc, pUF1, pFone_Opc, pregimeimposto);
+                                            pCMun, pXMun, pCEP_Opc, pUFEmit, pFone_Opc, pregimeimposto);
 
                     _op = 11;
                     string pRemetente = "";
@@ -1024,7 +1024,7 @@ namespace QuavoVex
                     }
                     // When the trip starts and ends in the same UF, the destination-state group is
                     // always dropped, whatever its values.
-                    if (pUFIni == pUFFim1) { pImpostoOutrosEstados = ""; }
+                    if (pUFIni == pUFFim) { pImpostoOutrosEstados = ""; }
 
                     _op = 21;
                     // At most one of the CST branches fills its string and the others stay "", so
